@@ -122,6 +122,17 @@ namespace embedconv.Tests {
         }
 
         [Fact]
+        public void Bin2hInstanceGuardsInlineDataAndWritesNoCFile() {
+            File.WriteAllBytes("data.bin", new byte[] { 1, 20, 255 });
+
+            Run("-process", "bin2h", "-instance", "-in", "data.bin", "-out", "data.h");
+
+            Assert.Contains("#define data_bin_len 3\n\n#ifdef data_bin_instance\nconst uint8_t data_bin[] = {\n"
+                + "     1,  20, 255\n};\n#else\nextern const uint8_t data_bin[];\n#endif\n", Read("data.h"));
+            Assert.False(File.Exists("data.c"));
+        }
+
+        [Fact]
         public void PngbppPacksIndicesInFirstSeenOrder() {
             SaveStripe("stripe.png");
 

@@ -38,10 +38,13 @@ namespace embedconv.Processes {
                         break;
 
                     case "-cfile":
-                        // Setting UseNameDefines to false here has no effect, since nothing in
-                        // this method sets it to true.
                         CFile = new FileInfo(arguments[i + 1]);
                         UseNameDefines = false;
+                        break;
+
+                    case "-instance":
+                        UseNameDefines = true;
+                        CFile = null;
                         break;
 
                     case "-image":
@@ -75,13 +78,11 @@ namespace embedconv.Processes {
             }
             dest.AppendLine();
 
-            // UseNameDefines stays false in this method, so the #ifdef/#else blocks are never
-            // written.
+            // With -instance the data is written inline, guarded by #ifdef <name>_instance.
             if (UseNameDefines) {
                 dest.AppendLine("#ifdef " + Name + "_instance");
             }
-            // CFile is always assigned, so this branch always runs and the inline-array branch
-            // below is never taken.
+            // CFile is null only with -instance, which takes the inline-array branch below.
             if (CFile != null) {
                 dest.AppendLine("extern const uint8_t " + Name + "[];");
 
