@@ -143,12 +143,19 @@ namespace embedconv.Tests {
             Assert.Equal(new byte[] { 0, 1, 2, 3, 0, 1, 2, 3 }, File.ReadAllBytes("stripe8.bin"));
             Assert.Equal(new byte[] { 0x1B, 0x1B }, File.ReadAllBytes("stripe2.bin"));
             Assert.Equal(new byte[] { 0x10, 0x32, 0x10, 0x32 }, File.ReadAllBytes("stripe4.bin"));
+
+            // 7 pixels: the last byte is written part full, high bits first.
+            SaveImage("odd.png", 7, 1, (x, y) => Colours[x % 4]);
+            Run("-process", "pngbpp", "-in", "odd.png", "-out", "odd2.bin", "-bpp", "2");
+            Run("-process", "pngbpp", "-in", "odd.png", "-out", "odd4.bin", "-bpp", "4", "-swap");
+            Assert.Equal(new byte[] { 0x1B, 0x18 }, File.ReadAllBytes("odd2.bin"));
+            Assert.Equal(new byte[] { 0x10, 0x32, 0x10, 0x02 }, File.ReadAllBytes("odd4.bin"));
         }
 
         [Fact]
         public void PngbppPaletteFixesTheFirstIndices() {
             SaveStripe("stripe.png");
-            File.WriteAllText("fixed.gpl", "GIMP Palette\nName: fixed\n#\n250\t250  250\tWhite\n 10  10 200\tBlue\n");
+            File.WriteAllText("fixed.gpl", "GIMP Palette\nName: fixed colours\n#\n250\t250  250\tWhite\n 10  10 200\tBlue\n");
             File.WriteAllText("fixed.psppalette", "JASC-PAL\n0100\n2\n250 250 250\n10 10 200\n");
 
             Run("-process", "pngbpp", "-in", "stripe.png", "-out", "gpl.bin", "-palette", "fixed.gpl");
@@ -203,7 +210,8 @@ namespace embedconv.Tests {
                 + "<map version=\"1.10\" orientation=\"orthogonal\" width=\"3\" height=\"2\" tilewidth=\"8\" tileheight=\"8\">\n"
                 + " <tileset firstgid=\"1\" source=\"tiles.tsx\"/>\n"
                 + " <layer id=\"1\" name=\"Back Ground\" width=\"3\" height=\"2\">\n  <data encoding=\"csv\">\n1,2,3,\n0,5,300\n</data>\n </layer>\n"
-                + " <layer id=\"2\" name=\"top\" width=\"3\" height=\"2\">\n  <data encoding=\"csv\">\n0,0,3,\n4,0,0\n</data>\n </layer>\n"
+                + " <layer id=\"2\" name=\"top\" width=\"3\" height=\"2\">\n  <properties>\n   <property name=\"solid\" value=\"1\"/>\n  </properties>\n"
+                + "  <data encoding=\"csv\">\n0,0,3,\n2147483652,0,0\n</data>\n </layer>\n"
                 + "</map>\n");
 
             Run("-process", "tmx2h", "-in", "level.tmx", "-out", "level.h");

@@ -4,6 +4,7 @@ namespace embedconv.Processes {
     using System.IO;
     using System.Linq;
     using System.Text;
+    using System.Text.RegularExpressions;
 
     /// <summary>
     /// Writes a header with the byte length, and optionally image dimensions, plus a C source file
@@ -19,9 +20,13 @@ namespace embedconv.Processes {
             // directory.
             FileInfo CFile = new FileInfo(Destination.Name.Substring(0, Destination.Name.Length - Destination.Extension.Length) + ".c");
 
-            // The default symbol comes from the file name with dots replaced. Example: Logo.PNG
-            // gives logo_png.
-            string Name = Source.Name.ToLower().Replace(".", "_");
+            // The default symbol comes from the file name, with every character that a C
+            // identifier can't hold replaced, and "_" before a leading digit. Example: Logo.PNG
+            // gives logo_png, 8-bit font.bin gives _8_bit_font_bin.
+            string Name = Regex.Replace(Source.Name.ToLower(), "[^a-z0-9_]", "_");
+            if (char.IsDigit(Name[0])) {
+                Name = "_" + Name;
+            }
 
             StringBuilder dest = new StringBuilder();
             StringBuilder source = new StringBuilder();

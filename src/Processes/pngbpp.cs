@@ -50,6 +50,7 @@ namespace embedconv.Processes {
 
             // The whole image is processed as one region starting at the origin.
             ProcessImage(BPP, ref ms, ref Palette, img, new Point(0, 0), new Size(img.Width, img.Height), SwapNybbles);
+            img.Dispose();
 
             File.WriteAllBytes(output, ms.ToArray());
         }
@@ -97,6 +98,7 @@ namespace embedconv.Processes {
                     // example named versus unnamed colours. Indices are also cut to a byte, so
                     // more than 256 colours wrap around.
                     byte clridx = (byte)Palette.IndexOf(clr);
+                    bool LastPixel = y == Start.Y + Dimensions.Height - 1 && x == Start.X + Dimensions.Width - 1;
 
                     switch (BPP) {
                         case 2:
@@ -105,10 +107,9 @@ namespace embedconv.Processes {
                             int v = ((clridx & 3) << shift);
                             byt |= (byte)v;
                             shift -= 2;
-                            // The byte is flushed only once full. A trailing partial byte when the
-                            // pixel count is not a multiple of 4 (or of 2 at 4bpp) is never
-                            // written.
-                            if (shift < 0) {
+                            // The byte is flushed once full, or after the last pixel, so a
+                            // trailing partial byte keeps its pixels in the high bits.
+                            if (shift < 0 || LastPixel) {
                                 Output.WriteByte(byt);
                                 byt = 0;
                                 shift = 6;
@@ -119,7 +120,7 @@ namespace embedconv.Processes {
                             int v2 = ((clridx & 15) << shift);
                             byt |= (byte)v2;
                             shift -= 4;
-                            if (shift < 0) {
+                            if (shift < 0 || LastPixel) {
                                 if (SwapNybbles) {
                                     // Exchanges the two nybbles so that the first pixel ends up in
                                     // the low half. Example: 0x12 becomes 0x21.
@@ -165,12 +166,13 @@ namespace embedconv.Processes {
                     for (int i = 1; i < gpldata.Count(); i++) {
                         // Tabs and runs of spaces collapse to single spaces, so that Split yields
                         // the three channels first. "#" comment lines and lines with fewer than
-                        // three fields are skipped. Any trailing colour name is ignored.
+                        // three fields are skipped, as is the "Name:" header line, whose name may
+                        // hold spaces. Any trailing colour name is ignored.
                         gpldata[i] = gpldata[i].Replace("\t", " ").Trim();
                         while (gpldata[i].Contains("  ")) {
                             gpldata[i] = gpldata[i].Replace("  ", " ");
                         }
-                        if (!gpldata[i].StartsWith("#")) {
+                        if (!gpldata[i].StartsWith("#") && !gpldata[i].StartsWith("Name:")) {
                             string[] val = gpldata[i].Split(' ');
                             if (val.Count() >= 3) {
                                 Palette.Add(Color.FromArgb(int.Parse(val[0]), int.Parse(val[1]), int.Parse(val[2])));

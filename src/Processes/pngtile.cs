@@ -57,6 +57,7 @@ namespace embedconv.Processes {
                 x = 0;
                 y += Tile.Height * Sprite.Height;
             }
+            source.Dispose();
 
             // The strip is Tile.Width wide and tiles.Count * Tile.Height tall. An image smaller
             // than one sprite gives zero tiles, and creating a zero-height Bitmap throws.
@@ -67,9 +68,11 @@ namespace embedconv.Processes {
                         dest.SetPixel(px, (t * Tile.Height) + py, tiles[t].GetPixel(px, py));
                     }
                 }
+                tiles[t].Dispose();
             }
 
             dest.Save(output, System.Drawing.Imaging.ImageFormat.Png);
+            dest.Dispose();
         }
 
         public string Help() {

@@ -4,6 +4,7 @@ namespace embedconv.Processes {
     using System.IO;
     using System.Linq;
     using System.Text;
+    using System.Text.RegularExpressions;
     using System.Xml;
 
     /// <summary>
@@ -18,7 +19,10 @@ namespace embedconv.Processes {
             // file is always written, because CFile is never null.
             FileInfo CFile = new FileInfo(Destination.Name.Substring(0, Destination.Name.Length - Destination.Extension.Length) + ".c");
 
-            string Name = Source.Name.ToLower().Replace(".", "_");
+            string Name = Regex.Replace(Source.Name.ToLower(), "[^a-z0-9_]", "_");
+            if (char.IsDigit(Name[0])) {
+                Name = "_" + Name;
+            }
 
             StringBuilder dest = new StringBuilder();
             StringBuilder source = new StringBuilder();
@@ -78,12 +82,14 @@ namespace embedconv.Processes {
                     source.AppendLine("const uint8_t " + Name + "_" + layername + "_height = " + layerheight.ToString() + ";");
                     source.AppendLine("const uint16_t " + Name + "_" + layername + "_data[] = {");
 
-                    // The first child must be CSV-encoded data. Line breaks are removed so that
-                    // Split yields one value per tile.
-                    string data = node.ChildNodes[0].InnerText.Replace("\n", "").Replace("\r", "");
+                    // The "data" child must be CSV-encoded; a "properties" child may come before
+                    // it. Line breaks are removed so that Split yields one value per tile.
+                    string data = node["data"].InnerText.Replace("\n", "").Replace("\r", "");
                     string[] vals = data.Split(',');
                     for (int i = 0; i < vals.Length; i++) {
-                        int val = int.Parse(vals[i]);
+                        // The top four bits of a gid are Tiled's flip and rotation flags, and are
+                        // cleared so that only the tile id is left.
+                        int val = (int)(uint.Parse(vals[i]) & 0x0FFFFFFF);
                         // TMX stores global tile ids with 0 meaning empty. Subtracting one makes
                         // the first tile 0. Empty also stays 0, so it cannot be told apart from
                         // the first tile. Example: 1 gives 0, 0 gives 0.
