@@ -104,8 +104,7 @@ namespace embedconv.Processes {
                         case 2:
                             // Only the low 2 bits are kept, so indices 4 and above alias. Example:
                             // index 5 is written as 1.
-                            int v = ((clridx & 3) << shift);
-                            byt |= (byte)v;
+                            byt |= (byte)((clridx & 3) << shift);
                             shift -= 2;
                             // The byte is flushed once full, or after the last pixel, so a
                             // trailing partial byte keeps its pixels in the high bits.
@@ -117,15 +116,13 @@ namespace embedconv.Processes {
                             break;
 
                         case 4:
-                            int v2 = ((clridx & 15) << shift);
-                            byt |= (byte)v2;
+                            byt |= (byte)((clridx & 15) << shift);
                             shift -= 4;
                             if (shift < 0 || LastPixel) {
                                 if (SwapNybbles) {
                                     // Exchanges the two nybbles so that the first pixel ends up in
                                     // the low half. Example: 0x12 becomes 0x21.
-                                    int val = ((byt & 15) << 4) | ((byt & 240) >> 4);
-                                    byt = (byte)val;
+                                    byt = (byte)(((byt & 15) << 4) | ((byt & 240) >> 4));
                                 }
                                 Output.WriteByte(byt);
                                 byt = 0;
