@@ -68,8 +68,8 @@ namespace embedconv.Processes {
                     // Spaces in the layer name become underscores so that it can form part of a C
                     // identifier. Other characters are not altered.
                     string layername = node.Attributes["name"].Value.ToLower().Replace(" ", "_");
-                    int layerwidth = int.Parse(node.Attributes["width"].Value.ToString());
-                    int layerheight = int.Parse(node.Attributes["height"].Value.ToString());
+                    int layerwidth = int.Parse(node.Attributes["width"].Value);
+                    int layerheight = int.Parse(node.Attributes["height"].Value);
 
                     // Width and height are declared as uint8_t, so a layer dimension above 255 is
                     // truncated in the C output.
